@@ -296,7 +296,15 @@ namespace MILPerfViewer
 		
 		private void DrawReport(Graphics Gr)
 		{
-			
+			// One line per counter in its colour: counter, instance and latest value.
+			int Y = GraphicZone.Top;
+
+			foreach (CounterInfo currCounter in m_CounterList)
+			{
+				Gr.DrawString(currCounter.CounterObj.CounterName + "   " + currCounter.CounterObj.InstanceName + "   " + currCounter.PCValues[m_CurrentDrawIndex].ToString("0.0"),
+					m_FontAxis, currCounter.CounterBrush, GraphicZone.Left + 10, Y);
+				Y += m_FontAxis.Height;
+			}
 		}
 
 		void Drawing(object sender, PaintEventArgs e)
@@ -377,8 +385,8 @@ namespace MILPerfViewer
 			if ((m_CurrentDrawIndex % 10 == 3) || bScaleChange)
 				AutoScaleRoutine();
 
-			// Whole seconds only: 500 ms adds 0, 1500 ms adds 1.
-			if (m_Record)	m_RecordTime += m_SampleInterval / 1000;
+			// Recorded time in milliseconds.
+			if (m_Record)	m_RecordTime += m_SampleInterval;
 
 			this.Invalidate();
 			m_Parent.Invalidate();
