@@ -304,9 +304,12 @@ namespace MILPerfViewer.Tests
 
 			File.WriteAllText(FileName, "NoSuchCategory\n% Processor Time\n");
 			m_Form.OpenCounterFile(FileName);
-			File.Delete(FileName);
-			Assert.Equal(2, m_List.Items.Count);
 			Assert.Equal("Category 'NoSuchCategory' not found", Status());
+
+			File.Delete(FileName);
+			m_Form.OpenCounterFile(FileName);
+			Assert.Equal("Category '' not found", Status());
+			Assert.Equal(2, m_List.Items.Count);
 		}
 	}
 }
