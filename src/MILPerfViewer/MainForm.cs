@@ -414,10 +414,11 @@ namespace MILPerfViewer
 		private void ApplyBox(object sender, KeyEventArgs e)
 		{
 			double Value;
-			CounterItem Selected = SelectedCounter();
 
 			if (e.KeyCode != Keys.Enter)
 				return;
+
+			CounterItem Selected = SelectedCounter();
 
 			if (double.TryParse(((ToolStripTextBox)sender).Text, out Value))
 			{
