@@ -29,7 +29,7 @@ namespace CNTFiles
 			
 			FileName.ToCharArray();
 			
-			fixed (char *fn = FileName.ToCharArray()) 
+			fixed (char *fn = FileName)
 			{
 				fixed (char *cn = CatName) 
 					GetCategoryName(fn, cn, 500);				

@@ -166,7 +166,7 @@ namespace MILPerfViewer
 
 			// Margins: 70 px left for axis labels, 40 px top for the title, 110 px and 80 px
 			// trimmed from width and height.
-			GraphicZone.Location = new System.Drawing.Point(this.Location.X + 70, this.Location.Y + 40);
+			GraphicZone.Location = new System.Drawing.Point(70, 40);
 			GraphicZone.Size = new System.Drawing.Size(this.Size.Width - 110, this.Size.Height - 80);
 
 			StringFormat drawFormat = new StringFormat();
@@ -234,6 +234,8 @@ namespace MILPerfViewer
 				default:
 					break;
 			}
+
+			G.Dispose();
 		}
 
 		private void DrawGraph(Graphics Gr)
@@ -245,9 +247,9 @@ namespace MILPerfViewer
 			// Every slot is plotted each paint, oldest and newest meeting at the marker.
 			Point[]  dr_pts = new Point[m_NoOfPoints];
 			
-			try
+			foreach (CounterInfo currCounter in m_CounterList)
 			{
-				foreach (CounterInfo currCounter in m_CounterList)
+				try
 				{
 					for (int i = 0; i < currCounter.PCValues.Length && i < m_NoOfPoints; i++)
 					{
@@ -263,10 +265,10 @@ namespace MILPerfViewer
 					else
 						Gr.DrawLines(currCounter.CounterPen, dr_pts);
 				}
+				catch (OverflowException)
+				{
+				} 
 			}
-			catch (OverflowException)
-			{
-			} 
 		}
 
 		private void DrawHistogram(Graphics Gr)
@@ -573,6 +575,9 @@ namespace MILPerfViewer
 				if (bCatName && bInstName && bCountName)
 				{
 					ColorManager.DisposeColor(((CounterInfo)(colCounterInfo.Current)).CounterColorindex);
+					((CounterInfo)(colCounterInfo.Current)).CounterPen.Dispose();
+					((CounterInfo)(colCounterInfo.Current)).CounterPenBold.Dispose();
+					((CounterInfo)(colCounterInfo.Current)).CounterBrush.Dispose();
 					m_CounterList.Remove((CounterInfo)(colCounterInfo.Current));	
 					// Leaving at once matters: the list just changed, so the enumerator must not
 					// be advanced again.
@@ -734,7 +739,10 @@ namespace MILPerfViewer
 				m_ColorList.Add(Return);
 				Bitmap image = new Bitmap(16, 16);
 				Graphics Gr = Graphics.FromImage(image);
-				Gr.FillRectangle(new SolidBrush(Return.color), 0, 0, 16, 16);
+				SolidBrush Brush = new SolidBrush(Return.color);
+				Gr.FillRectangle(Brush, 0, 0, 16, 16);
+				Brush.Dispose();
+				Gr.Dispose();
 				m_ImageList.Images.Add(image);
 				m_CurrentColorIndex = Return;
 				return Return;

@@ -241,6 +241,8 @@ namespace MILPerfViewer.Tests
 		public void EachViewSetsTheModeAndDraws()
 		{
 			Tick("Big");
+			m_Panel.Dock = DockStyle.None;
+			m_Panel.Location = new System.Drawing.Point(30, 20);
 
 			foreach (GrpMode Mode in new[] { GrpMode.Histogram, GrpMode.Report, GrpMode.Graph })
 			{
@@ -248,6 +250,9 @@ namespace MILPerfViewer.Tests
 				Assert.Equal(Mode, m_Panel.Mode);
 				m_Panel.Draw();
 			}
+
+			// The plot area sits at the panel's own margins, wherever the panel is placed.
+			Assert.Equal(new System.Drawing.Point(70, 40), ((System.Drawing.Rectangle)typeof(CounterPanel).GetField("GraphicZone", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_Panel)).Location);
 		}
 
 		[Fact]
