@@ -97,7 +97,7 @@ namespace MILPerfViewer
 
 		#region Public members
 		public string m_Title = "MIL Performance Graph";
-		public string m_VertivalAxis = "";
+		public string m_VerticalAxis = "";
 		public bool HorizontalGrid = true;
 		public bool VerticalGrid;
 		public bool VerticalNb = true;
@@ -179,7 +179,7 @@ namespace MILPerfViewer
 			drawFormat.LineAlignment = StringAlignment.Center;
 			drawFormat.Alignment = StringAlignment.Center;
 
-			G.DrawString(m_VertivalAxis, m_FontAxis, System.Drawing.Brushes.Black, 10.0f, GraphicZone.Top + GraphicZone.Height/2, drawFormat);
+			G.DrawString(m_VerticalAxis, m_FontAxis, System.Drawing.Brushes.Black, 10.0f, GraphicZone.Top + GraphicZone.Height/2, drawFormat);
 			drawFormat.Dispose();
 	
 			// draw the axis
