@@ -27,8 +27,6 @@ namespace CNTFiles
 			char[]		CountName = null;
 			int			CounterNb = 0;
 			
-			FileName.ToCharArray();
-			
 			fixed (char *fn = FileName)
 			{
 				fixed (char *cn = CatName) 

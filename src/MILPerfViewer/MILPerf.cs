@@ -352,14 +352,13 @@ namespace MILPerfViewer
 
 					foreach (double value in currCounter.PCValues )
 					{
-						double dValue = value;
-						Avg += dValue;
+						Avg += value;
 
-						if (dValue >= Max)
-							Max = dValue;
+						if (value >= Max)
+							Max = value;
 
-						if (dValue <= Min)
-							Min = dValue;
+						if (value <= Min)
+							Min = value;
 					}
 
 					Avg = Avg/currCounter.PCValues.Length;
@@ -777,7 +776,7 @@ namespace MILPerfViewer
 		public static void DisposeColor(int IndextoDispose)
 		{
 			// Looks up by position in m_ColorList, relying on the index assigned in GetColor.
-			m_ColorStack.Push((Color_Index)(m_ColorList[IndextoDispose]));
+			m_ColorStack.Push(m_ColorList[IndextoDispose]);
 		}
 
 		public static Color_Index getCurrentColor()
